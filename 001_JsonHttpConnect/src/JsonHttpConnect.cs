@@ -16,11 +16,16 @@ namespace JsonHttpConnect
         /// </summary>
         HttpClient client = new HttpClient();
 
+        /// <summary>
+        /// The service's address: the setting JSONHTTPCONNECT_BASEADDRESS, else the real service.
+        /// </summary>
+        static string BaseAddress => Environment.GetEnvironmentVariable("JSONHTTPCONNECT_BASEADDRESS") ?? "https://api.service.example/v1/";
+
         public JsonHttpConnect()
         {
             // The trailing slash matters. Requests append relative paths to this string, so
             // ".../v1/" + "auth/login" gives ".../v1/auth/login".
-            client.BaseAddress = new Uri("https://api.service.example/v1/");
+            client.BaseAddress = new Uri(BaseAddress);
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         }
@@ -117,7 +122,7 @@ namespace JsonHttpConnect
         /// </summary>
         private async Task RunAsync()
         {
-            client.BaseAddress = new Uri("https://api.service.example/v1/");
+            client.BaseAddress = new Uri(BaseAddress);
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
