@@ -70,20 +70,17 @@ namespace ServiceStub
         void Serve(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
-            string path = request.Url.AbsolutePath.Substring(Math.Min(basePath.Length, request.Url.AbsolutePath.Length));
+            string path = request.Url.AbsolutePath.Substring(basePath.Length);
             string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
             int status;
             object reply = null;
-            lock (Accounts)
+            try
             {
-                try
-                {
-                    status = Handle(request.HttpMethod + " " + path, body, request.Headers["Authorization"], out reply);
-                }
-                catch (JsonException)
-                {
-                    status = 400;
-                }
+                status = Handle(request.HttpMethod + " " + path, body, request.Headers["Authorization"], out reply);
+            }
+            catch (JsonException)
+            {
+                status = 400;
             }
             Console.WriteLine("{0} {1} -> {2}", request.HttpMethod, request.Url.PathAndQuery, status);
             context.Response.StatusCode = status;
