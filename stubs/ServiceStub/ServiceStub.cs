@@ -97,7 +97,6 @@ namespace ServiceStub
         {
             reply = null;
             Account account;
-            Match clients = Regex.Match(call, "^GET clients/([^/]+)/devices$");
             if (call == "POST auth/register")
             {
                 string phone = (string)JObject.Parse(body)["phone"];
@@ -126,6 +125,7 @@ namespace ServiceStub
                 reply = new { token, user = new { phone = account.Phone }, devices = account.Devices };
                 return 200;
             }
+            Match clients = Regex.Match(call, "^GET clients/([^/]+)/devices$");
             bool posting = call == "POST devices/status" || call == "POST devices/requests";
             if (!posting && !clients.Success)
                 return 404;
