@@ -63,6 +63,15 @@ namespace Tests
             Assert.Equal("active", (string)Known.Statuses.Single()["updates"].Single()["status"]);
             Assert.Equal(5, (int)Known.Requests.Single()["requests"].Single()["number"]);
             Assert.Equal("1111", (string)Known.Devices.Single()["deviceId"]);
+
+            // A token set before the run is replaced by the one that the run's login gets.
+            using (var program = new JsonHttpConnect.JsonHttpConnect())
+            {
+                program.SetToken("earlier");
+                program.MainRun();
+            }
+            Assert.Equal(2, Known.Statuses.Count);
+            Assert.Equal(2, Known.Requests.Count);
         }
 
         [Fact]
@@ -98,9 +107,11 @@ namespace Tests
         }
 
         [Fact]
-        public async Task StatusGoesOutWithTheTokenAndThrowsWithoutOne()
+        public async Task StatusGoesOutWithTheLatestTokenAndThrowsWithoutOne()
         {
             var status = new JsonUpdatesStatus { updates = new[] { new JsonStatus { updated = DateTime.Now, status = "idle" } } };
+            await Assert.ThrowsAsync<HttpRequestException>(() => connect.SendStatusAsync(status));
+            connect.SetToken("expired");
             await Assert.ThrowsAsync<HttpRequestException>(() => connect.SendStatusAsync(status));
 
             connect.SetToken((await connect.LoginAsync(Login("YOUR_PASSWORD"))).token);

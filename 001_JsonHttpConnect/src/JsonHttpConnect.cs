@@ -31,12 +31,12 @@ namespace JsonHttpConnect
         }
 
         /// <summary>
-        /// Adds the header to every later request from this client. Call it with
-        /// LoginResponse.token before the device calls.
+        /// Sets the header, in place of any earlier token, on every later request from this client.
+        /// Call it with LoginResponse.token before the device calls.
         /// </summary>
         public void SetToken(string token)
         {
-            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         }
 
         public async Task<LoginResponse> LoginAsync(JsonLogin login)
@@ -142,7 +142,7 @@ namespace JsonHttpConnect
 
                 LoginResponse response = await LoginAsync(login);
                 string token = response.token;
-                client.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
                 JsonStatus status = new JsonStatus() { updated = DateTime.Now, status = "active" };
                 JsonUpdatesStatus statArray = new JsonUpdatesStatus();
@@ -204,7 +204,7 @@ namespace JsonHttpConnect
             try
             {
                 string token = "YOUR_API_TOKEN";
-                client.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
                 await GetDevice();
             }
