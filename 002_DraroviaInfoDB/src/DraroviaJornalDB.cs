@@ -31,7 +31,7 @@ namespace DraroviaInfo.DB
 
         public object Clone()
         {
-            return new DraroviaJornalDB() { datetime = this.datetime, domain = string.Copy(domain), type = type };
+            return new DraroviaJornalDB() { datetime = this.datetime, domain = domain == null ? null : string.Copy(domain), type = type };
         }
     }
 
