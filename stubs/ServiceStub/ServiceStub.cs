@@ -1,5 +1,5 @@
 // Stand-in for the program's web service (https://api.service.example/v1/), which can't be
-// reached from here. It serves only the calls that 001_JsonHttpConnect makes, keeping accounts,
+// reached from here. It serves only the calls that JsonHttpConnect makes, keeping accounts,
 // tokens and what the devices post in memory, and prints each call it serves.
 using System;
 using System.Collections.Generic;
