@@ -159,7 +159,7 @@ namespace JsonHttpConnect
                 SendStatisticAsync(stats).GetAwaiter().GetResult();
             }
 
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
@@ -187,7 +187,7 @@ namespace JsonHttpConnect
                
             }
 
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
@@ -209,7 +209,7 @@ namespace JsonHttpConnect
                 await GetDevice();
             }
 
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }
