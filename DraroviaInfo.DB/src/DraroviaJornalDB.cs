@@ -127,7 +127,7 @@ namespace DraroviaInfo.DB
             using (SQLiteConnection m_dbConnection = new SQLiteConnection(m_connectionString))
             {
                 m_dbConnection.Open();
-                SQLiteCommand command_ = new SQLiteCommand(String.Format("select domain,date,process,type from table1"), m_dbConnection);
+                SQLiteCommand command_ = new SQLiteCommand("select domain,date,process,type from table1", m_dbConnection);
                 using (SQLiteDataReader reader = command_.ExecuteReader())
                 {
                     while (reader.Read())
@@ -215,7 +215,7 @@ namespace DraroviaInfo.DB
             using (SQLiteConnection m_dbConnection = new SQLiteConnection(m_connectionString))
             {
                 m_dbConnection.Open();
-                using (SQLiteCommand command_ = new SQLiteCommand(String.Format("select login,password,datelogin,status,instance,deviceid from table2"), m_dbConnection))
+                using (SQLiteCommand command_ = new SQLiteCommand("select login,password,datelogin,status,instance,deviceid from table2", m_dbConnection))
                 {
                     using (SQLiteDataReader reader = command_.ExecuteReader())
                     {
@@ -295,7 +295,7 @@ namespace DraroviaInfo.DB
             using (SQLiteConnection m_dbConnection = new SQLiteConnection(m_connectionString))
             {
                 m_dbConnection.Open();
-                using (SQLiteCommand command_ = new SQLiteCommand(String.Format("select login,password from table2"), m_dbConnection))
+                using (SQLiteCommand command_ = new SQLiteCommand("select login,password from table2", m_dbConnection))
                 {
                     using (SQLiteDataReader reader = command_.ExecuteReader())
                     {
@@ -366,7 +366,7 @@ namespace DraroviaInfo.DB
             using (SQLiteConnection m_dbConnection = new SQLiteConnection(m_connectionString))
             {
                 m_dbConnection.Open();
-                using (SQLiteCommand command_ = new SQLiteCommand(String.Format("select status from table2"), m_dbConnection))
+                using (SQLiteCommand command_ = new SQLiteCommand("select status from table2", m_dbConnection))
                 {
                     using (SQLiteDataReader reader = command_.ExecuteReader())
                     {
@@ -389,7 +389,7 @@ namespace DraroviaInfo.DB
             using (SQLiteConnection m_dbConnection = new SQLiteConnection(m_connectionString))
             {
                 m_dbConnection.Open();
-                using (SQLiteCommand command_ = new SQLiteCommand(String.Format("select guidinstance from table2"), m_dbConnection))
+                using (SQLiteCommand command_ = new SQLiteCommand("select guidinstance from table2", m_dbConnection))
                 {
                     using (SQLiteDataReader reader = command_.ExecuteReader())
                     {
