@@ -142,7 +142,7 @@ namespace JsonHttpConnect
 
                 LoginResponse response = await LoginAsync(login);
                 string token = response.token;
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                SetToken(token);
 
                 JsonStatus status = new JsonStatus() { updated = DateTime.Now, status = "active" };
                 JsonUpdatesStatus statArray = new JsonUpdatesStatus();
@@ -204,7 +204,7 @@ namespace JsonHttpConnect
             try
             {
                 string token = "YOUR_API_TOKEN";
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                SetToken(token);
 
                 await GetDevice();
             }
